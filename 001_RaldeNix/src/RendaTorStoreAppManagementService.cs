@@ -15,6 +15,7 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Reflection;
+using upwpm;
 
 
 namespace RaldeNix
