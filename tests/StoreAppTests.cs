@@ -3,9 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using upwpm;
 using Xunit;
@@ -234,7 +236,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TrayIconReturnsFromCreateAfterExitAlsoWhenExitCameFirst()
+        public void TrayIconReturnsFromCreateAfterExitAlsoWhenExitCameFirstOrTheRestoreHadNothingToDo()
         {
             // Both runs share one thread: Mono's Windows Forms ticks timers on the first thread
             // of the process that runs a message loop.
@@ -255,10 +257,43 @@ namespace Tests
             });
             tray.Start();
             Assert.True(tray.Join(20000));
+
+            // The restore calls Exit also when the service has nothing to register, and when
+            // there is no service and the list cannot be read.
+            FieldInfo trayIcon = typeof(PackageInfo).Assembly.GetType("upwpm.Program").GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo exit = typeof(ManageAppxNotifyIcon).GetField("exit", BindingFlags.NonPublic | BindingFlags.Instance);
+            string list = Write(Path.Combine(folder, "Migrate-AppxPackage"), "not a list");
+            try
+            {
+                using (NamedPipeServerStream pipe = new NamedPipeServerStream("7a6c689a-c49b-4444-8f7e-c45fc3fd7cae"))
+                {
+                    Thread service = new Thread(() =>
+                    {
+                        pipe.WaitForConnection();
+                        RaldeNix.StreamString ss = new RaldeNix.StreamString(pipe);
+                        ss.ReadString();
+                        ss.WriteString("Start");
+                        ss.WriteString("Done");
+                    });
+                    service.Start();
+                    trayIcon.SetValue(null, new ManageAppxNotifyIcon());
+                    CallPrivate(trayIcon.DeclaringType, null, "ReadRegisterPackagesListFromFile", list, false);
+                    Assert.True(service.Join(20000));
+                    Assert.True((bool)exit.GetValue(trayIcon.GetValue(null)));
+                }
+
+                trayIcon.SetValue(null, new ManageAppxNotifyIcon());
+                CallPrivate(trayIcon.DeclaringType, null, "ReadRegisterPackagesListFromFile", list, false);
+                Assert.True((bool)exit.GetValue(trayIcon.GetValue(null)));
+            }
+            finally
+            {
+                trayIcon.SetValue(null, null);
+            }
         }
 
         [Fact]
-        public void PipeMessagesPassBetweenBothProgramsAndANegativeLengthIsRefused()
+        public void PipeMessagesPassBetweenBothProgramsAndANegativeLengthOrAClosedStreamEndsTheRead()
         {
             MemoryStream stream = new MemoryStream();
             new upwpm.StreamString(stream).WriteString("-user|S-1-5-21-1|file");
@@ -269,12 +304,22 @@ namespace Tests
 
             MemoryStream negative = new MemoryStream(BitConverter.GetBytes(-2));
             Assert.Throws<InvalidDataException>(() => new upwpm.StreamString(negative).ReadString());
+            negative.Position = 0;
+            Assert.Throws<InvalidDataException>(() => new RaldeNix.StreamString(negative).ReadString());
+
+            Task<string> client = Task.Run(() => new upwpm.StreamString(new MemoryStream()).ReadString());
+            Task<string> service = Task.Run(() => new RaldeNix.StreamString(new MemoryStream()).ReadString());
+            Assert.IsType<EndOfStreamException>(Assert.Throws<AggregateException>(() => client.Wait(5000)).InnerException);
+            Assert.IsType<EndOfStreamException>(Assert.Throws<AggregateException>(() => service.Wait(5000)).InnerException);
         }
 
         [Fact]
         public void SidFromProfilePathIgnoresLetterCaseAndIsNullWhenNoneMatches()
         {
             string profile = AddProfile("S-1-5-21-10-20-30-3001");
+            // A profile entry without an image path is passed over.
+            Registry.LocalMachine.CreateSubKey(ProfileList + "S-1-5-21-10-20-30-3002").Close();
+            profileSids.Add("S-1-5-21-10-20-30-3002");
             RaldeNix.RendaTorStoreAppManagementService service = new RaldeNix.RendaTorStoreAppManagementService();
 
             // Mono keeps registry key names in lower case; Windows keeps their case. A SID has none that counts.

@@ -38,16 +38,36 @@ namespace RaldeNix
 			byte[] rxlen = new byte[4];
 			do
 			{
-				bytes_read = ioStream.Read(rxlen, 0, 4);
+				// The prefix may come in parts. A read of nothing means the client has closed the pipe.
+				int n = ioStream.Read(rxlen, bytes_read, 4 - bytes_read);
+				if (n < 1)
+				{
+					throw new EndOfStreamException();
+				}
+				bytes_read += n;
 				Thread.Sleep(0);
-			} while (bytes_read < 1);
+			} while (bytes_read < 4);
 
 			len = System.BitConverter.ToInt32(rxlen, 0);
+			if (len < 0)
+			{
+				throw new InvalidDataException("Invalid message length.");
+			}
 
-			inBuffer = new byte[len];
-			ioStream.Read(inBuffer, 0, len);
+			// The buffer grows only with the data that actually arrives, which may come in parts.
+			MemoryStream received = new MemoryStream();
+			inBuffer = new byte[4096];
+			while (received.Length < len)
+			{
+				bytes_read = ioStream.Read(inBuffer, 0, (int)Math.Min(inBuffer.Length, len - received.Length));
+				if (bytes_read < 1)
+				{
+					throw new EndOfStreamException();
+				}
+				received.Write(inBuffer, 0, bytes_read);
+			}
 
-			return streamEncoding.GetString(inBuffer);
+			return streamEncoding.GetString(received.ToArray());
 		}
 
 		public int WriteString(string outString) {
@@ -184,6 +204,11 @@ namespace RaldeNix
 							}
 
 							listAppsFromUser = true;
+							// Only the user that the SID names, or an administrator, may list and back up its apps.
+							pipeServer.RunAsClient(delegate {
+								WindowsIdentity caller = WindowsIdentity.GetCurrent();
+								invalidParm = !caller.User.Value.Equals(listPackageSid, StringComparison.OrdinalIgnoreCase) && !new WindowsPrincipal(caller).IsInRole(WindowsBuiltInRole.Administrator);
+							});
 						}
 					}
 					else if (command[0] == "-register")
@@ -380,8 +405,8 @@ namespace RaldeNix
 						}
 					}
 				}
-				// Catch the IOException that is raised if the pipe is broken or disconnected.
-				catch (IOException Exception)
+				// Catch any failure of a command, such as a broken or disconnected pipe, so that the next client is served.
+				catch (Exception Exception)
 				{
 					string message = string.Format("ERROR: {0}", Exception.Message);
 					eventLog1.WriteEntry(message);
@@ -442,10 +467,10 @@ namespace RaldeNix
 					progCount = registerPackageList.Count;
 					break;
 				case upwpm.ManageAppx.RegisterType.Priority:
-					progCount = upwpm.ManageAppx.priorityPackages.Count(); 
+					progCount = registerPackageList.Count(p => upwpm.ManageAppx.priorityPackages.Contains(p.familyName));
 					break;
 				case upwpm.ManageAppx.RegisterType.Update:
-					progCount = registerPackageList.Count - upwpm.ManageAppx.priorityPackages.Count(); 
+					progCount = registerPackageList.Count(p => !upwpm.ManageAppx.priorityPackages.Contains(p.familyName));
 					break;
 				default:
 					throw new ArgumentException("Invalid Register Type", "type");
@@ -576,13 +601,15 @@ namespace RaldeNix
 				if (currentKey != null)
 				{
 					profileImagePath = (string)currentKey.GetValue("ProfileImagePath");
-					if ( profileImagePath.Equals(profilePath, StringComparison.OrdinalIgnoreCase) )
+					currentKey.Close();
+					if ( profilePath.Equals(profileImagePath, StringComparison.OrdinalIgnoreCase) )
 					{
 						currentSid = fullSid;
 						break;
 					}
 				}
 			}
+			profileKey.Close();
 			return currentSid;
 		}
 

@@ -156,11 +156,15 @@ namespace upwpm
                         // thread does the registration. Status updates and the final Close reach
                         // it through SetStatus and Invoke.
                         form1 = new Form1();
+                        ManualResetEvent formReady = new ManualResetEvent(false);
+                        form1.HandleCreated += delegate { formReady.Set(); };
                         ThreadStart threadStarter = delegate {
                             form1.ShowDialog();
                         };
                         Thread updateThread = new Thread(threadStarter);
                         updateThread.Start();
+                        // SetStatus and Invoke need the dialog's window handle.
+                        formReady.WaitOne();
 
                         ReadRegisterPackagesListFromFile(regPath, false);
 
@@ -205,7 +209,7 @@ namespace upwpm
                             registerfile += "\\Migrate-AppxPackage";
                         }
 
-                        GetAppxPackagesBySid(args[1], registerfile);
+                        isInvalidArg = GetAppxPackagesBySid(args[1], registerfile) != 0;
                     }
                     catch (Exception)
                     {
@@ -216,6 +220,11 @@ namespace upwpm
             else
             {
                 isInvalidArg = true;
+            }
+
+            if (isInvalidArg)
+            {
+                Environment.ExitCode = 1;
             }
         }
 
@@ -282,11 +291,17 @@ namespace upwpm
                 // reading after this reply.
                 if (result == "Done")
                 {
+                    pipeClient.Close();
+                    if (notifyIcon != null)
+                    {
+                        notifyIcon.Exit();
+                    }
                     return; // register error, or file list empty.
                 }
 
                 if (donotwait)
                 {
+                    pipeClient.Close();
                     return;
                 }
 
@@ -295,6 +310,11 @@ namespace upwpm
                 result = ss.ReadString();
                 if (result == "Done")
                 {
+                    pipeClient.Close();
+                    if (notifyIcon != null)
+                    {
+                        notifyIcon.Exit();
+                    }
                     return;
                 }
 
@@ -320,6 +340,7 @@ namespace upwpm
                     }
                 }
                 while (result != "Done");
+                pipeClient.Close();
 
                 if (notifyIcon != null)
                 {
@@ -359,6 +380,10 @@ namespace upwpm
             catch (Exception)
             {
                 // File maybe creating.
+                if (notifyIcon != null)
+                {
+                    notifyIcon.Exit();
+                }
                 return;
             }
             finally
@@ -481,6 +506,7 @@ namespace upwpm
 
                 // Read response Value
                 string result = ss.ReadString();
+                pipeClient.Close();
                 // The service reply is read only to wait for it to finish. It is not inspected,
                 // and 0 is always returned.
                 return 0;

@@ -28,11 +28,16 @@ namespace upwpm
             byte[] inBuffer = new byte[4];
             do
             {
-                // The loop spins until at least one byte arrives. It assumes the whole prefix
-                // arrives in one read.
-                x = ioStream.Read(inBuffer, 0, 4);
+                // The prefix may arrive over several reads. A read of nothing means that the peer
+                // has closed the stream.
+                int n = ioStream.Read(inBuffer, x, 4 - x);
+                if (n < 1)
+                {
+                    throw new EndOfStreamException();
+                }
+                x += n;
                 Thread.Sleep(0);
-            } while (x < 1);
+            } while (x < 4);
 
             len = BitConverter.ToInt32(inBuffer, 0);
             if (len < 0)
