@@ -74,7 +74,7 @@ namespace RaldeNix
 			try
 			{
 				byte[] outBuffer = streamEncoding.GetBytes(outString);
-				int len = (Int32)outBuffer.Length;
+				int len = outBuffer.Length;
 				byte[] outLen = System.BitConverter.GetBytes(len);
 				ioStream.Write(outLen, 0, outLen.Length);
 				ioStream.Write(outBuffer, 0, len);
@@ -158,9 +158,9 @@ namespace RaldeNix
 
 					pipeServer = new NamedPipeServerStream("7a6c689a-c49b-4444-8f7e-c45fc3fd7cae", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, ps);
 				}
-				catch (IOException Exception)
+				catch (IOException ex)
 				{
-					eventLog1.WriteEntry(Exception.Message);
+					eventLog1.WriteEntry(ex.Message);
 					break;
 				}
 
@@ -302,7 +302,6 @@ namespace RaldeNix
 								{
 									fs = new FileStream(packageListFilepath, FileMode.Open);
 									XmlSerializer ser = new XmlSerializer(typeof(List<PackageInfo>));
-									;
 									pkgTmp = (List<PackageInfo>)ser.Deserialize(fs);
 								}
 								catch (Exception Ex)
@@ -406,9 +405,9 @@ namespace RaldeNix
 					}
 				}
 				// Catch any failure of a command, such as a broken or disconnected pipe, so that the next client is served.
-				catch (Exception Exception)
+				catch (Exception ex)
 				{
-					string message = string.Format("ERROR: {0}", Exception.Message);
+					string message = string.Format("ERROR: {0}", ex.Message);
 					eventLog1.WriteEntry(message);
 				}
 				pipeServer.Close();
