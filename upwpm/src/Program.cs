@@ -66,9 +66,7 @@ namespace upwpm
                 string user_sid = WindowsIdentity.GetCurrent().User.Value;
 
                 string sub_key = @"HKEY_CURRENT_USER\Software\RendaTor\Appx";
-                object o = null;
-                string def = "";
-                o = Registry.GetValue(sub_key, "LastSid", def);
+                object o = Registry.GetValue(sub_key, "LastSid", "");
 
                 if ((o != null) && (o.ToString() != "") && (o.ToString().CompareTo(user_sid) == 0))
                 {
@@ -505,7 +503,7 @@ namespace upwpm
                 ss.WriteString("-user|" + inputUserSecurityId + "|" + outputFile);
 
                 // Read response Value
-                string result = ss.ReadString();
+                ss.ReadString();
                 pipeClient.Close();
                 // The service reply is read only to wait for it to finish. It is not inspected,
                 // and 0 is always returned.
