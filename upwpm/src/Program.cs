@@ -38,8 +38,8 @@ namespace upwpm
             string regPath = "";
             bool isSilent = false;
 
-            // With no arguments the tool restores quietly, with no window and no tray icon. "-run"
-            // adds the tray icon, and "-silent" tells the helper service not to report progress.
+            // With no arguments the tool restores with a progress dialog. "-run" shows a tray icon
+            // instead, and "-silent" shows nothing and does not wait for the helper service.
             // Two or more arguments record packages for a user instead.
             int argNumber = args.GetLength(0);
             if (argNumber == 0)
